@@ -179,7 +179,7 @@ public sealed class BpacPrinterAdapter : IPrinterAdapter
                 // ErrorCode is read only after EndPrint, so a non-zero code is returned as failed
                 // with the count of labels already sent, since the labels may have left the queue
                 // before the error.
-                var errorCode = Convert.ToInt32(document.ErrorCode);
+                int errorCode = Convert.ToInt32(document.ErrorCode);
                 if (errorCode != 0)
                 {
                     return PrintResult.Error(manifest.JobId, "failed", printed,
