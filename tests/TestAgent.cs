@@ -66,7 +66,6 @@ public sealed class TestAgent : IDisposable
     public async Task StartAsync()
     {
         running = Launch(["--no-open"]);
-        running.OutputDataReceived += (_, _) => { };
         running.BeginOutputReadLine();
         for (var attempt = 0; attempt < 150; attempt++)
         {
