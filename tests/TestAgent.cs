@@ -18,7 +18,6 @@ public sealed class TestAgent : IDisposable
     public const string AllowedOrigin = "https://app.example";
     private static readonly string AgentPath = typeof(TestAgent).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().Single(attribute => attribute.Key == "AgentPath").Value!;
-    private readonly string folder = Directory.CreateTempSubdirectory("bravera-agent-test-").FullName;
     private readonly ECDsa signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly string secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
     private Process? running;
@@ -29,25 +28,25 @@ public sealed class TestAgent : IDisposable
         port.Start();
         Port = ((IPEndPoint)port.LocalEndpoint).Port;
         port.Stop();
-        File.WriteAllText(Path.Combine(folder, "public-key.pem"), signingKey.ExportSubjectPublicKeyInfoPem());
+        File.WriteAllText(Path.Combine(Folder, "public-key.pem"), signingKey.ExportSubjectPublicKeyInfoPem());
         Environment = new()
         {
             ["BRAVERA_AGENT_ADAPTER"] = "fake",
             ["BRAVERA_AGENT_STATE"] = StatePath,
-            ["BRAVERA_AGENT_CODE_PATH"] = Path.Combine(folder, "connection-code.dat"),
+            ["BRAVERA_AGENT_CODE_PATH"] = Path.Combine(Folder, "connection-code.dat"),
             ["BRAVERA_AGENT_LISTEN_PORT"] = Port.ToString(),
             ["BRAVERA_ALLOWED_ORIGINS"] = AllowedOrigin,
             ["BRAVERA_MANIFEST_SECRET"] = secret,
-            ["BRAVERA_MANIFEST_PUBLIC_KEY"] = Path.Combine(folder, "public-key.pem"),
+            ["BRAVERA_MANIFEST_PUBLIC_KEY"] = Path.Combine(Folder, "public-key.pem"),
             // Keeps the stand-in's key ring in this folder rather than in the user's own.
-            ["XDG_DATA_HOME"] = Path.Combine(folder, "data"),
+            ["XDG_DATA_HOME"] = Path.Combine(Folder, "data"),
         };
-        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}") };
+        Http = new HttpClient { BaseAddress = new Uri(PageOrigin) };
     }
 
     public int Port { get; }
-    public string Folder => folder;
-    public string StatePath => Path.Combine(folder, "jobs.json");
+    public string Folder { get; } = Directory.CreateTempSubdirectory("bravera-agent-test-").FullName;
+    public string StatePath => Path.Combine(Folder, "jobs.json");
     public string PageOrigin => $"http://127.0.0.1:{Port}";
     public Dictionary<string, string> Environment { get; }
     public HttpClient Http { get; }
@@ -161,7 +160,7 @@ public sealed class TestAgent : IDisposable
         Stop();
         Http.Dispose();
         signingKey.Dispose();
-        Directory.Delete(folder, true);
+        Directory.Delete(Folder, true);
     }
 
     private Process Launch(string[] arguments)
