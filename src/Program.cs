@@ -94,7 +94,7 @@ app.Use(async (context, next) =>
 app.Use(async (context, next) =>
 {
     context.Response.Headers["X-Content-Type-Options"] = "nosniff";
-    context.Response.Headers["Referrer-Policy"] = "no-referrer";
+    context.Response.Headers["Referrer-Policy"] = "same-origin";
     context.Response.Headers["Cache-Control"] = "no-store";
     // Inline script and style are allowed because the management page embeds both; everything
     // else, including framing, is blocked.

@@ -119,6 +119,7 @@ public sealed class AgentTests : IDisposable
         var page = await agent.PageAsync();
         var oldCode = TestAgent.CodeIn(page);
         var nonce = Regex.Match(page, "name=\"nonce\" value=\"([0-9A-F]+)\"").Groups[1].Value;
+        Assert.Equal("same-origin", (await agent.Http.GetAsync("/")).Headers.GetValues("Referrer-Policy").Single());
 
         Assert.Equal(HttpStatusCode.Forbidden, (await RenewAsync(new string('0', nonce.Length), agent.PageOrigin)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await RenewAsync(nonce, TestAgent.AllowedOrigin)).StatusCode);
