@@ -74,7 +74,9 @@ public sealed class JobStore
         }
         catch (JsonException)
         {
-            return results = new Dictionary<string, PrintResult>();
+            // An unreadable history is not replaced by an empty one, which would let printed jobs
+            // print again; it has to be removed by hand.
+            throw new InvalidOperationException("L’historique des impressions est illisible. Supprime le fichier des tâches puis redémarre l’agent.");
         }
     }
 
