@@ -1,11 +1,7 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Extensions.FileProviders;
 using Bravera.BrotherAgent;
 
 if (args.Contains("--self-test", StringComparer.OrdinalIgnoreCase))
