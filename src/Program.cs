@@ -133,7 +133,7 @@ app.MapPost("/v1/print", async (
     }
     catch (ManifestException exception)
     {
-        return Results.Json(new { error = "invalid_manifest", message = exception.Message }, statusCode: 422);
+        return Results.Json(new { error = "invalid_manifest", message = exception.Message }, statusCode: StatusCodes.Status422UnprocessableEntity);
     }
     // ClaimAsync returns the stored result for a job id already seen, so a repeated manifest
     // returns the earlier outcome instead of printing twice.
@@ -208,7 +208,7 @@ static bool IsAuthorized(HttpContext context, ConnectionCodeStore codes) =>
     codes.IsValid(context.Request.Headers["X-Bravera-Agent-Key"].ToString());
 
 static IResult Unauthorized() =>
-    Results.Json(new { error = "unauthorized", message = "Connexion à l’agent requise." }, statusCode: 401);
+    Results.Json(new { error = "unauthorized", message = "Connexion à l’agent requise." }, statusCode: StatusCodes.Status401Unauthorized);
 
 static void OpenBrowser(string url) =>
     Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
@@ -313,7 +313,7 @@ public sealed class AgentOptions
                 key.ImportFromPem(File.ReadAllText(ManifestPublicKeyPath));
                 // Requires a 256-bit key on the P-256 curve; other sizes or curves are turned into
                 // the same configuration error as a malformed PEM.
-                if (key.KeySize != 256 || key.ExportParameters(false).Curve.Oid.Value != "1.2.840.10045.3.1.7")
+                if (key.KeySize != 256 || key.ExportParameters(false).Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
                 {
                     throw new CryptographicException();
                 }
