@@ -51,8 +51,8 @@ public sealed class BpacPrinterAdapter : IPrinterAdapter
                 return new AgentPrinterStatus("printer_unavailable", "Modèle P-touch introuvable");
             }
 
-            var type = Type.GetTypeFromProgID("bpac.Printer");
-            if (type is null)
+            var printerType = Type.GetTypeFromProgID("bpac.Printer");
+            if (printerType is null)
             {
                 return new AgentPrinterStatus("printer_unavailable", "b-PAC n’est pas installé");
             }
@@ -60,7 +60,7 @@ public sealed class BpacPrinterAdapter : IPrinterAdapter
             dynamic? printer = null;
             try
             {
-                printer = Activator.CreateInstance(type);
+                printer = Activator.CreateInstance(printerType);
                 // A null instance or an offline printer both report printer_unavailable. An
                 // exception from the COM call is also reported as unavailable, with a more general
                 // message.
@@ -99,34 +99,34 @@ public sealed class BpacPrinterAdapter : IPrinterAdapter
                     0, "Modèle P-touch " + Path.GetFileName(templatePath) + " introuvable.");
             }
 
-            var bpacType = Type.GetTypeFromProgID("bpac.Document");
-            if (bpacType is null)
+            var documentType = Type.GetTypeFromProgID("bpac.Document");
+            if (documentType is null)
             {
                 return PrintResult.Error(manifest.JobId, "printer_unavailable",
                     0, "b-PAC n’est pas installé.");
             }
 
             dynamic? document = null;
-            dynamic? printerInterop = null;
+            dynamic? printer = null;
             var printed = 0;
 
             try
             {
                 // Pre-check online
-                var pType = Type.GetTypeFromProgID("bpac.Printer");
+                var printerType = Type.GetTypeFromProgID("bpac.Printer");
                 // If bpac.Printer is not registered, the online check is skipped and printing
                 // still goes ahead through bpac.Document.
-                if (pType is not null)
+                if (printerType is not null)
                 {
-                    printerInterop = Activator.CreateInstance(pType);
-                    if (printerInterop is not null && !(bool)printerInterop.IsPrinterOnline(_options.PrinterName))
+                    printer = Activator.CreateInstance(printerType);
+                    if (printer is not null && !(bool)printer.IsPrinterOnline(_options.PrinterName))
                     {
                         return PrintResult.Error(manifest.JobId, "printer_unavailable",
                             0, "Brother QL-1100 hors ligne.");
                     }
                 }
 
-                document = Activator.CreateInstance(bpacType)
+                document = Activator.CreateInstance(documentType)
                            ?? throw new InvalidOperationException("Impossible de créer le composant b-PAC.");
 
                 // Open is given the full path, so a relative template path resolves against the
@@ -222,9 +222,9 @@ public sealed class BpacPrinterAdapter : IPrinterAdapter
                     try { Marshal.FinalReleaseComObject(document); } catch { }
                 }
 
-                if (printerInterop is not null)
+                if (printer is not null)
                 {
-                    try { Marshal.FinalReleaseComObject(printerInterop); } catch { }
+                    try { Marshal.FinalReleaseComObject(printer); } catch { }
                 }
             }
         }, cancellationToken);
