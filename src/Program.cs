@@ -352,17 +352,17 @@ public sealed class AgentHostGuard
         // Accepts both the configured IP authority and "localhost" on the same port, since a
         // browser may reach the agent by either name.
         var managementAuthority = new Uri(options.ManagementOrigin).Authority;
-        var defaultAuthority = new UriBuilder(
+        var localhostAuthority = new UriBuilder(
             Uri.UriSchemeHttp,
             "localhost",
             options.ListenPort
         ).Uri.Authority;
-        allowedAuthorities = new(StringComparer.OrdinalIgnoreCase) { managementAuthority, defaultAuthority };
+        allowedAuthorities = new(StringComparer.OrdinalIgnoreCase) { managementAuthority, localhostAuthority };
         // On port 80 the Uri authority omits the port, but a client may still send ":80" in Host,
         // so both forms are added.
         if (options.ListenPort == 80) {
             allowedAuthorities.Add(managementAuthority + ":80");
-            allowedAuthorities.Add(defaultAuthority + ":80");
+            allowedAuthorities.Add(localhostAuthority + ":80");
         }
     }
 
